@@ -89,7 +89,7 @@ namespace WebServiceCore.RestApi
             _ServerMainTraitment = serverTraitment;
 
             SetPlugsArgsResolver(typeof(HttpServer), (args) => args.HttpServer);
-            SetPlugsArgsResolver(GetType(), (args) => args.HttpServer);
+            SetPlugsArgsResolver(GetType(), (args) => this);
             SetPlugsArgsResolver(typeof(HttpResponse), (args) => args.HttpResponse);
             SetPlugsArgsResolver(typeof(HttpRequest), (args) => args.HttpResponse.Request);
             SetPlugsArgsResolver(typeof(RestAPIManager), (args) => this);
@@ -645,7 +645,7 @@ namespace WebServiceCore.RestApi
                 }
 
                 lnk.AddMiscHeader("Access-Control-Allow-Headers: *");
-                lnk.AddMiscHeader("Access-Control-Allow-Method: *");
+                lnk.AddMiscHeader("Access-Control-Allow-Methods: *");
                 lnk.AddMiscHeader("Access-Control-Max-Age: 3600");
             }
         }

@@ -1,5 +1,8 @@
 using System;
 using System.Net;
+using EmbeddedHttpServer;
+using RepGestionBase;
+using TemplateObjet;
 using Tests.Calc;
 using WebServiceCore.RestApi;
 using Xunit;
@@ -27,6 +30,25 @@ namespace Tests
             {
                 host.Manager.AddAPIFromType("Bad", "/api/Bad", typeof(NotAnApi));
                 Assert.Equal(HttpStatusCode.NotFound, host.Get("/api/Bad/Hello").Status);
+            }
+        }
+
+        /// <summary>
+        /// Gestionnaire dérivé, que reçoit sous son propre type la méthode de OwnManagerApi
+        /// </summary>
+        private class OwnManager : RestAPIManager
+        {
+            public OwnManager(HttpServer server) : base(server, new ReplicationDaemon(), new ProgressTraitment())
+            {
+            }
+        }
+
+        private class OwnManagerApi : IRestAPI
+        {
+            [RestApi]
+            public string GetManager(OwnManager manager)
+            {
+                return manager.GetType().Name;
             }
         }
 
@@ -60,6 +82,11 @@ namespace Tests
                 Assert.Equal("{\"X\":2,\"Y\":1}", host.Send("POST", "/api/Calc/Calculator/Swap", "{\"X\":1,\"Y\":2}").Body);
                 Assert.Equal("{\"X\":8,\"Y\":7}", host.Send("POST", "/api/Calc/Calculator/Swap", "<Point><X>7</X><Y>8</Y></Point>", "application/xml").Body);
                 Assert.Equal("/api/Calc/Calculator/Plugs RestAPIManager", host.Get("/api/Calc/Calculator/Plugs").Body);
+            }
+            using (var host = new TestHost(server => new OwnManager(server)))
+            {
+                host.Manager.AddAPIFromType("Own", "/api/Own", typeof(OwnManagerApi));
+                Assert.Equal("OwnManager", host.Get("/api/Own/Manager").Body);
             }
         }
 
@@ -121,6 +148,7 @@ namespace Tests
                 var options = host.Send("OPTIONS", "/api/Calc/Calculator/Point", null, null, "Origin: http://client.test");
                 Assert.Equal(HttpStatusCode.OK, options.Status);
                 Assert.Equal("http://client.test", options.Headers["Access-Control-Allow-Origin"]);
+                Assert.Equal("*", options.Headers["Access-Control-Allow-Methods"]);
             }
         }
     }
