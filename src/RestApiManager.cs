@@ -595,18 +595,18 @@ namespace WebServiceCore.RestApi
                 }
             }));
         }
-        private OpenApiDocument BuildOADoc(HttpRequest lnk, string apiTitle, string basePath, IEnumerable<string> hosts, Documentation documentation, bool generatePrivateDoc)
+        private OpenApiDocument BuildOADoc(HttpRequest request, string apiTitle, string basePath, IEnumerable<string> hosts, Documentation documentation, bool generatePrivateDoc)
         {
-            OpenAPIAutoBuilder doc = new OpenAPIAutoBuilder(lnk, this, generatePrivateDoc);
-            var doc2 = doc.BuildDocumentation(basePath, documentation);
+            OpenAPIAutoBuilder builder = new OpenAPIAutoBuilder(request, this, generatePrivateDoc);
+            var apiDoc = builder.BuildDocumentation(basePath, documentation);
 
             foreach (var host in hosts)
             {
-                doc2.Servers.Add(new OpenApiServer() { Url = host + basePath });
+                apiDoc.Servers.Add(new OpenApiServer() { Url = host + basePath });
             }
-            doc2.Info.Title = apiTitle;
+            apiDoc.Info.Title = apiTitle;
 
-            return doc2;
+            return apiDoc;
         }
         private void DoRestError(HttpResponse lnk, ReturnDataCoding returnEncoding, HttpStatusCode errorCode, RestApiError error)
         {
