@@ -684,10 +684,10 @@ namespace WebServiceCore.RestApi
                         WebSession session = null;
 
                         //On impose l'identité de la session s'il y a des jetons de session actifs chez le demandeur
-                        var tokenCookie = lnk.Request.Headers["x-api-token"];
-                        if (tokenCookie != null)
+                        var tokenHeader = lnk.Request.Headers["x-api-token"];
+                        if (tokenHeader != null)
                         {
-                            session = _HttpServer.SessionsManager.FetchById(tokenCookie) as WebSession;
+                            session = _HttpServer.SessionsManager.FetchById(tokenHeader) as WebSession;
                             if (session == null)
                             {
                                 DoRestError(lnk, returnEncoding, HttpStatusCode.Forbidden, new RestApiError("Jeton non valide"));
