@@ -530,7 +530,6 @@ namespace WebServiceCore.RestApi
         public void PublishDoc(string docName, string apiPath, string docPath, bool generatePrivateDoc)
         {
             var doc = _Documentation[docName];
-            var basePath = apiPath;            
             _HttpServer.AddResource(new HttpDynamicResource(docPath, (lnk) =>
             {
                 var sbDoc = new StringBuilder();
@@ -552,7 +551,7 @@ namespace WebServiceCore.RestApi
                 }
                 hosts.Add("https://" + lnk.Request.URI.Host + ":" + lnk.GetSSLPort());                
 
-                OpenApiDocument oad = BuildOADoc(lnk.Request, "Polaris " + docName, basePath, hosts, doc, generatePrivateDoc);
+                OpenApiDocument oad = BuildOADoc(lnk.Request, "Polaris " + docName, apiPath, hosts, doc, generatePrivateDoc);
 
                 lnk.ContentType = "application/json";
                 using (var sw = new StreamWriter(lnk))
@@ -569,7 +568,7 @@ namespace WebServiceCore.RestApi
                 }
                 hosts.Add("https://" + lnk.Request.URI.Host + ":" + lnk.GetSSLPort());
 
-                OpenApiDocument oad = BuildOADoc(lnk.Request, "Polaris " + docName, basePath, hosts, doc, generatePrivateDoc);
+                OpenApiDocument oad = BuildOADoc(lnk.Request, "Polaris " + docName, apiPath, hosts, doc, generatePrivateDoc);
 
                 lnk.ContentType = "application/json";
                 using (var sw = new StreamWriter(lnk))
@@ -586,7 +585,7 @@ namespace WebServiceCore.RestApi
                 }
                 hosts.Add("https://" + lnk.Request.URI.Host + ":" + lnk.GetSSLPort());
 
-                OpenApiDocument oad = BuildOADoc(lnk.Request, "Polaris " + docName, basePath, hosts, doc, generatePrivateDoc);
+                OpenApiDocument oad = BuildOADoc(lnk.Request, "Polaris " + docName, apiPath, hosts, doc, generatePrivateDoc);
 
                 lnk.ContentType = "application/x-yaml";
                 using (var sw = new StreamWriter(lnk))
@@ -735,21 +734,19 @@ namespace WebServiceCore.RestApi
 
                         lnk.Request.ReinitSession(session);
 
-                        var safeSession = session;
-
-                        if (safeSession != null && !safeSession.GrantedApi.Contains(resource.ApiName))
+                        if (session != null && !session.GrantedApi.Contains(resource.ApiName))
                         {
                             DoRestError(lnk, returnEncoding, HttpStatusCode.Forbidden, new RestApiError(string.Format("Accès non autorisé à l'API {0}", resource.ApiName)));
                             return;
                         }
                         if (resource.NeededRights != null)
                         {
-                            if (safeSession == null)
+                            if (session == null)
                             {
                                 DoRestError(lnk, returnEncoding, HttpStatusCode.Unauthorized, new RestApiError("Vous devez vous identifier sur le système pour accéder à cette ressource."));
                                 return;
                             }
-                            var rsession = safeSession.RightsV2;
+                            var rsession = session.RightsV2;
                             if (rsession == null || !rsession.ContainsAll(resource.NeededRights))
                             {
                                 DoRestError(lnk, returnEncoding, HttpStatusCode.Forbidden, new RestApiError("Droits insuffisants"));
@@ -867,9 +864,7 @@ namespace WebServiceCore.RestApi
                         lnk.ContentType = resource.ResponseContentType;
                         if (resource.Method.ReturnType != typeof(void))
                         {
-                            object ret = null;
-
-                            ret = resource.Method.Invoke(resource.ApiInstance, args);
+                            object ret = resource.Method.Invoke(resource.ApiInstance, args);
 
                             if (ret != null)
                             {
