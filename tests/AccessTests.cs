@@ -15,7 +15,7 @@ namespace Tests
         /// <summary>
         /// Gestionnaire qui ouvre une session, autorisée à appeler Calc, à la première clé de l'identifiant « new »
         /// </summary>
-        private class KeyManager : RestAPIManager
+        internal class KeyManager : RestAPIManager
         {
             public KeyManager(HttpServer server) : base(server, new ReplicationDaemon(), new ProgressTraitment())
             {

@@ -1,8 +1,5 @@
 using System;
 using System.Net;
-using EmbeddedHttpServer;
-using RepGestionBase;
-using TemplateObjet;
 using Tests.Calc;
 using WebServiceCore.RestApi;
 using Xunit;
@@ -34,19 +31,12 @@ namespace Tests
         }
 
         /// <summary>
-        /// Gestionnaire dérivé, que reçoit sous son propre type la méthode de OwnManagerApi
+        /// Reçoit sous son propre type un gestionnaire dérivé
         /// </summary>
-        private class OwnManager : RestAPIManager
-        {
-            public OwnManager(HttpServer server) : base(server, new ReplicationDaemon(), new ProgressTraitment())
-            {
-            }
-        }
-
         private class OwnManagerApi : IRestAPI
         {
             [RestApi]
-            public string GetManager(OwnManager manager)
+            public string GetManager(AccessTests.KeyManager manager)
             {
                 return manager.GetType().Name;
             }
@@ -83,10 +73,10 @@ namespace Tests
                 Assert.Equal("{\"X\":8,\"Y\":7}", host.Send("POST", "/api/Calc/Calculator/Swap", "<Point><X>7</X><Y>8</Y></Point>", "application/xml").Body);
                 Assert.Equal("/api/Calc/Calculator/Plugs RestAPIManager", host.Get("/api/Calc/Calculator/Plugs").Body);
             }
-            using (var host = new TestHost(server => new OwnManager(server)))
+            using (var host = new TestHost(server => new AccessTests.KeyManager(server)))
             {
                 host.Manager.AddAPIFromType("Own", "/api/Own", typeof(OwnManagerApi));
-                Assert.Equal("OwnManager", host.Get("/api/Own/Manager").Body);
+                Assert.Equal("KeyManager", host.Get("/api/Own/Manager").Body);
             }
         }
 
